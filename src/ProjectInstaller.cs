@@ -77,12 +77,17 @@ namespace InterceptorInstallActions
                     customActionLogFile.WriteLine("AppDir: " + appDir);
                     customActionLogFile.WriteLine("netsh.exe " + args);
 
-                    Process netshProcess = Process.Start("netsh.exe", args);
-                    bool exited = netshProcess.WaitForExit(10000);
-                    customActionLogFile.WriteLine("Exit code: " + netshProcess.ExitCode);
-                    customActionLogFile.WriteLine("Exit success: " + exited);
+                    using (Process netshProcess = Process.Start("netsh.exe", args))
+                    {
+                        bool exited = netshProcess.WaitForExit(10000);
+                        if (exited) customActionLogFile.WriteLine("Exit code: " + netshProcess.ExitCode);
+                        customActionLogFile.WriteLine("Exit success: " + exited);
+                    }
                 }
-                catch { } 
+                catch (Exception e)
+                {
+                    customActionLogFile.WriteLine("!!! Error attempting to create firewall exception: " + e.Message);
+                }
 
                 try
                 {
@@ -113,6 +118,7 @@ namespace InterceptorInstallActions
                             }
                         }
                     }
+                    if (k != null) k.Close();
 
                     if (!String.IsNullOrEmpty(errors))
                     {
@@ -127,10 +133,14 @@ namespace InterceptorInstallActions
 
                             "http://iosuite.example/find/iosuitedownload");
                         iom.ShowDialog();
+                        iom.Dispose();
 
                     }
                 }
-                catch { } 
+                catch (Exception e)
+                {
+                    customActionLogFile.WriteLine("!!! Error attempting to check IO Libraries version: " + e.Message);
+                }
          
 				
                 customActionLogFile.WriteLine("\n--- Customizing Installation ---");
@@ -222,10 +232,10 @@ namespace InterceptorInstallActions
                                 DirectoryInfo currUser = new DirectoryInfo(System.Environment.GetFolderPath(Environment.SpecialFolder.Startup));
                                 customActionLogFile.WriteLine("Startup folder for Current User: " + currUser.FullName);
 
-                                // compute the corresponding AllUsers startup.
-                                // expect to be seeing something like C:\Documents and Settings\All Users\Start Menu\Programs\Startup
+                                // the AllUsers startup folder, whatever the profile layout or the account we run under.
+                                // expect to be seeing something like C:\ProgramData\Microsoft\Windows\Start Menu\Programs\Startup
 
-                                string AllUsersStartup = Path.Combine(currUser.Parent.Parent.Parent.Parent.FullName, @"All Users\Start Menu\Programs\Startup");
+                                string AllUsersStartup = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
                                 customActionLogFile.WriteLine("Startup folder for All Users: " + AllUsersStartup);
 
                                 string shortcutPath = Path.Combine(AllUsersStartup, "Agilent Translator Framework.lnk");
@@ -285,7 +295,11 @@ namespace InterceptorInstallActions
 					try
 					{
 						customActionLogFile.WriteLine("   Installing reg file: " + regfile);
-						Process.Start("reg.exe", "IMPORT \"" + regfile + "\"");
+						using (Process regProcess = Process.Start("reg.exe", "IMPORT \"" + regfile + "\""))
+						{
+							regProcess.WaitForExit();
+							customActionLogFile.WriteLine("   Exit code: " + regProcess.ExitCode);
+						}
 					}
 					catch (Exception e)
 					{
