@@ -208,19 +208,19 @@ namespace InterceptorInstallActions
                     try
                     {
                         // Create startup shortcut for all users
-                        string cmdLneArgFile = Path.Combine(msiFolder, @"Startup\CmdLineArgs.txt");
-                        if (File.Exists(cmdLneArgFile))
+                        string cmdLineArgFile = Path.Combine(msiFolder, @"Startup\CmdLineArgs.txt");
+                        if (File.Exists(cmdLineArgFile))
                         {
                             using (ShellLink shellLink = new ShellLink())
                             {
                                 string args = "";
                                 try
                                 {
-                                    args = File.ReadAllText(cmdLneArgFile);
+                                    args = File.ReadAllText(cmdLineArgFile);
                                 }
                                 catch (Exception e)
                                 {
-                                    customActionLogFile.WriteLine("Error reading command line arguments from file (" + cmdLneArgFile + "): " + e.Message);
+                                    customActionLogFile.WriteLine("Error reading command line arguments from file (" + cmdLineArgFile + "): " + e.Message);
                                 }
 
                                 shellLink.Target = Path.Combine(appDir, "Translator.exe");
@@ -247,7 +247,7 @@ namespace InterceptorInstallActions
                         }
                         else
                         {
-                            customActionLogFile.WriteLine(" No shortcut created.  Arg file did not exist: " + cmdLneArgFile);
+                            customActionLogFile.WriteLine(" No shortcut created.  Arg file did not exist: " + cmdLineArgFile);
                         }
                     }
                     catch (Exception e)
