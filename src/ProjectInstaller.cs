@@ -374,7 +374,6 @@ namespace InterceptorInstallActions
         private void ShowContext(string where)
         {
             StringBuilder sb = new StringBuilder();
-            System.Collections.Specialized.StringDictionary myStringDictionary = this.Context.Parameters;
 
             sb.Append("From " + where + "\n");
             if (this.Context.Parameters.Count > 0)
